@@ -4,24 +4,9 @@ using Microsoft.Win32;
 
 namespace EvlaBex
 {
-    public abstract class AbstractCache
+    public abstract partial class AbstractCache
     {
-        protected string Username { get; private set; }
         private const string CACHEFOLDERKEY = "CacheFolder";
-
-        protected static String GetCacheFileForUser(String folder, String username, bool create)
-        {
-            String dirname = GetCacheForUser(folder, username, create);
-            String filename = dirname != null
-                                  ? Path.Combine(dirname, ".dat")
-                                  : null;
-            return filename;
-        }
-
-        public static Boolean CacheFileExists(String folder, String username)
-        {
-            return GetCacheFileForUser(folder, username, false) != null;
-        }
 
         public static String GetCacheForUser(String folder, String username, bool create)
         {
@@ -57,7 +42,7 @@ namespace EvlaBex
             }
             if (String.IsNullOrEmpty(root))
             {
-                String datapath = PropertyManager.Instance[PropertyManager.DataPath];
+                String datapath = LoginSettings.DataFolder;
                 root = datapath != null ? ((datapath.TrimEnd('\\', '/')) + LOCAL_CACHE) : null;
             }
             if (String.IsNullOrEmpty(root))
@@ -94,11 +79,6 @@ namespace EvlaBex
             return ret;
         }
 
-
-        protected AbstractCache(String username)
-        {
-            Username = username.ToLower();
-        }
 
         protected void WriteToMemoryStream(MemoryStream stream, string value)
         {

@@ -5,7 +5,7 @@ using System.IO;
 using System.Security.Cryptography;
 
 namespace EvlaBex {
-	public abstract class AbstractCache {
+	public abstract partial class AbstractCache {
 
 		/// <summary>
 		/// Each folder constant starts with a backslash because the path builders append it

@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+using EvlaBex;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class RegistryFolderTests : MachineState
+    {
+        private const string Key = LoginSettings.WINLOGON_KEY + "\\RegistryFolderTests";
+
+        [Fact]
+        public void WriteAllValuesThenReadAllValuesKeepsEachKind()
+        {
+            using (RegistryFolder folder = RegistryFolder.FolderFromLocalMachine(Key))
+            {
+                folder.WriteAllValues(new Dictionary<string, object>
+                {
+                    ["flag"] = true, ["count"] = 7, ["name"] = "text", ["users"] = new[] { "alice", "bob" }
+                });
+            }
+
+            using (RegistryFolder folder = RegistryFolder.FolderFromLocalMachine(Key, false, false))
+            {
+                Dictionary<string, object> values = folder.ReadAllValues();
+                Assert.True(folder.GetBool("flag", false));
+                Assert.Equal(7, values["count"]);
+                Assert.Equal("text", values["name"]);
+                Assert.Equal(new[] { "alice", "bob" }, values["users"]);
+            }
+        }
+
+        [Fact]
+        public void GetStringArraySplitsAPlainString()
+        {
+            using (RegistryFolder folder = RegistryFolder.FolderFromLocalMachine(Key))
+            {
+                folder.SetString("users", "alice?+bob");
+
+                Assert.Equal(new[] { "alice", "bob" }, folder.GetStringArray("users"));
+            }
+        }
+    }
+}

@@ -175,7 +175,7 @@ namespace Configuration
 			// Secure protocols
 			protocol = (EvlaBex.LoginSettings.SecureProtocol)settings.SecurityProtocol;
 			cbSSL3.IsChecked = (protocol & EvlaBex.LoginSettings.SecureProtocol.SSL3) != 0;
-			cbTLS10.IsChecked = (protocol & EvlaBex.LoginSettings.SecureProtocol.TLS10) != 0;
+			cbTLS10.IsChecked = (protocol & EvlaBex.LoginSettings.SecureProtocol.TLS1) != 0;
 			cbTLS11.IsChecked = !isOldOs && ((protocol & EvlaBex.LoginSettings.SecureProtocol.TLS11) != 0);
 			cbTLS12.IsChecked = !isOldOs && ((protocol & EvlaBex.LoginSettings.SecureProtocol.TLS12) != 0);
 
@@ -288,7 +288,7 @@ namespace Configuration
                         cbAlwaysUseDA.SelectedIndex = 1;
                         EnableDirectAccess(null, null);
                         break;
-                    case EvlaBex.LoginSettings.DirectAccessMode.Range:
+                    case EvlaBex.LoginSettings.DirectAccessMode.AtInterval:
                         cbAlwaysUseDA.SelectedIndex = 2;
                         EnableDirectAccess(null, null);
                         int daInterval = settings.DirectAccessInterval;
@@ -493,7 +493,7 @@ namespace Configuration
 				{
 					spt = spt | SecurityProtocolType.Ssl3;
 				}
-				if ((protocol & EvlaBex.LoginSettings.SecureProtocol.TLS10) > 0)
+				if ((protocol & EvlaBex.LoginSettings.SecureProtocol.TLS1) > 0)
 				{
 					spt = spt | SecurityProtocolType.Tls;
 				}
@@ -761,7 +761,7 @@ namespace Configuration
 			}
 			if (cbTLS10.IsChecked.Value)
 			{
-				protocol = protocol | EvlaBex.LoginSettings.SecureProtocol.TLS10;
+				protocol = protocol | EvlaBex.LoginSettings.SecureProtocol.TLS1;
 			}
 			// On the older OS the TLS 1.1 and 1.2 boxes are disabled, so their bits are always
 			// dropped there, even if a stored value had them set.
@@ -952,7 +952,7 @@ namespace Configuration
                         settings.DirectAccessInterval = 0;
                         break;
                     default:
-                        settings.DirectAccess = EvlaBex.LoginSettings.DirectAccessMode.Range;
+                        settings.DirectAccess = EvlaBex.LoginSettings.DirectAccessMode.AtInterval;
                         // An unparseable interval is stored as 0 minutes rather than keeping the
                         // previous value; Minutes (or no selection) leaves the number unchanged.
                         int time2;

@@ -71,7 +71,7 @@ namespace Configuration
                 }
 
                 startInfo.PasswordInClearText = txtPassword.Password;
-                string pathEnroll = Assembly.GetExecutingAssembly().CodeBase;
+                string pathEnroll = Assembly.GetExecutingAssembly().Location;
                 // BioEnrol.exe is expected in the same folder as this assembly; everything after
                 // the last backslash of the assembly path is replaced.
                 pathEnroll = pathEnroll.Substring(0, pathEnroll.LastIndexOf('\\') + 1) + "BioEnrol.exe";

@@ -1,0 +1,77 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
+
+namespace Configuration
+{
+    /// <summary>
+    /// Loads a settings file, plain or encrypted, into the settings and saves them. DialogResult is
+    /// true once the settings are imported.
+    /// </summary>
+    public partial class ImportForm
+    {
+        public ImportForm()
+        {
+            InitializeComponent();
+        }
+
+        private void btnBrowse_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new OpenFileDialog
+            {
+                Multiselect = false,
+                CheckFileExists = true,
+                Filter = "Settings files (*.xml;*.enc)|*.xml;*.enc|All files (*.*)|*.*"
+            };
+            if (dlg.ShowDialog() == true)
+            {
+                txtFilename.Text = dlg.FileName;
+            }
+        }
+
+        /// <summary>
+        /// The console importer's rule: a name ending in ".enc" is an encrypted file.
+        /// </summary>
+        private void txtFilename_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            cbEncrypted.IsChecked = txtFilename.Text.ToLower().EndsWith(".enc");
+        }
+
+        private void btnOK_Click(object sender, RoutedEventArgs e)
+        {
+            string filename = txtFilename.Text;
+            if (string.IsNullOrEmpty(filename))
+            {
+                MessageBox.Show("Please choose the file to import.", Title);
+                return;
+            }
+            EvlaBex.LoginSettings settings = EvlaBex.LoginSettings.Instance;
+            try
+            {
+                if (cbEncrypted.IsChecked == true)
+                {
+                    // A blank password stands for the default export password.
+                    string password = string.IsNullOrEmpty(txtPassword.Password) ? EvlaBex.LoginSettings.DEFAULT_EXPORT_PASSWORD : txtPassword.Password;
+                    settings.LoadFromFileEncrypted(filename, password);
+                }
+                else
+                {
+                    settings.LoadFromFile(filename);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("The settings could not be imported; please check the file and the password.\n" + ex.Message, Title);
+                return;
+            }
+            settings.Save();
+            DialogResult = true;
+        }
+
+        private void btnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = false;
+        }
+    }
+}

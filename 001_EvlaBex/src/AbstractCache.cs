@@ -22,6 +22,9 @@ namespace EvlaBex {
 
 		protected static string GetFolderForUsername (string username) {
 			StringBuilder safeFolder = new StringBuilder (username);
+			// Runs first, so only the user's own underscores are escaped and no two names meet:
+			// "a:b" becomes "a_cb", while "a_cb" becomes "a_ucb".
+			safeFolder.Replace ("_", "_u");
 			safeFolder.Replace ("\"", "_s");
 			safeFolder.Replace ("\\", "_b");
 			safeFolder.Replace ("/", "_f");
@@ -31,9 +34,6 @@ namespace EvlaBex {
 			safeFolder.Replace ("<", "_l");
 			safeFolder.Replace (">", "_g");
 			safeFolder.Replace ("|", "_p");
-			// Runs last, so it also rewrites the underscores added by the replacements above:
-			// "a:b" becomes "a_cb", then "a_ucb".
-			safeFolder.Replace ("_", "_u");
 			return safeFolder.ToString ();
 		}
 

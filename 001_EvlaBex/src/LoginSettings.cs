@@ -105,6 +105,7 @@ namespace EvlaBex
         public const int VERSION_413 = 1043;
         private const String SUPERUSER_PASSWORD = "SuperUserPassword";
         private const String CACHE_SIZE = "RennenoOfflineCacheSize";
+        private const String CACHE_SECRET = "CacheSecret";
         private const String SESSION_TIMEOUT = "RennenoSessionTimeout";
         private const String ONLINE_IDENTIFIER = "OnlineID";
         private const String FONTS_FOLDER = "RennenoOfflineFontsFolder";
@@ -335,6 +336,7 @@ namespace EvlaBex
             defaults[BIOMETRIC_READ] = "nitgen";
             defaults[LOCKOUT_COUNT] = 0;
             defaults[CACHE_SIZE] = 50;
+            defaults[CACHE_SECRET] = "secret";
             defaults[SESSION_TIMEOUT] = 120;
             defaults[HTTP_TIMEOUT] = 10;
             defaults[WAIT_FOR_TIMEOUT] = false;
@@ -1098,8 +1100,8 @@ namespace EvlaBex
 
         public string CacheSecret
         {
-            set { }
-            get => "secret";
+            get => GetString(CACHE_SECRET);
+            set => SetString(CACHE_SECRET, value);
         }
 
         public int CachedStringCount
@@ -1551,6 +1553,9 @@ namespace EvlaBex
                 UpdateElementValue(settingsElem, ns, RENNENO_SSO_PORT, RENNENO_SSO_PORT);
                 UpdateElementValue(settingsElem, ns, RENNENO_SSO_CONTEXT, RENNENO_SSO_CONTEXT);
                 UpdateElementValue(settingsElem, ns, RENNENO_SECRET_ENC, RENNENO_SECRET_ENC);
+                // UpdateElementValue bypasses the EncryptedSecret setter, so the cached plaintext
+                // is dropped here by hand.
+                secret = null;
                 // This is the same plaintext fallback as in LoadFromXml. The RennenoSecret element
                 // is read into the ciphertext slot and then encrypted in place. Assigning through
                 // EncryptedSecret also drops the cached plaintext.

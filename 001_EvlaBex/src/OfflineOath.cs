@@ -39,6 +39,7 @@ namespace EvlaBex
             }
 
             OfflineOath instance = new OfflineOath(username);
+            instance.Load();
             CACHE_TABLE[keyname] = instance;
             return instance;
         }
@@ -256,7 +257,7 @@ namespace EvlaBex
         /// </summary>
         private void WriteToMemoryStream(MemoryStream stream, string value)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(value);
+            byte[] bytes = Encoding.UTF8.GetBytes(value ?? "");
             stream.Write(bytes, 0, bytes.Length);
             stream.Write(new byte[1], 0, 1); // write a null at the end
         }

@@ -90,6 +90,11 @@ namespace EvlaBex
                 string currentOtp = GetOtpWithOffset(oathSettings, -1 * i);
                 if (otc == currentOtp)
                 {
+                    if (Use(otc))
+                    {
+                        return false;
+                    }
+                    failureCount = 0;
                     return true;
                 }
             }
@@ -100,6 +105,11 @@ namespace EvlaBex
                 string currentOtp = GetOtpWithOffset(oathSettings, 1 * i);
                 if (otc == currentOtp)
                 {
+                    if (Use(otc))
+                    {
+                        return false;
+                    }
+                    failureCount = 0;
                     return true;
                 }
             }
@@ -162,6 +172,10 @@ namespace EvlaBex
                 {
                     if (newotc == option)
                     {
+                        if (Use(otc))
+                        {
+                            return false;
+                        }
                         failureCount = 0;
                         return true;
                     }

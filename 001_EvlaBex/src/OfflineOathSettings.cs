@@ -45,6 +45,7 @@ namespace EvlaBex
             catch (Exception e)
             {
                 Logger.Instance.LogError("Failed to load offline OATH seed: " + e.Message, "GetOfflineOathForUser");
+                entry.Delete(); // the unreadable file goes, as the caller's delete of invalid data would do
             }
             return entry;
         }
@@ -250,7 +251,7 @@ namespace EvlaBex
 
         private void WriteToMemoryStream(MemoryStream stream, string value)
         {
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(value);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(value ?? "");
             stream.Write(bytes, 0, bytes.Length);
             stream.WriteByte(0);
         }

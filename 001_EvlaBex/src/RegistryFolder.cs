@@ -14,12 +14,12 @@ namespace EvlaBex
 
         public static RegistryFolder FolderFromClasses(string name, bool writeable = true, bool create = true)
         {
-            return new RegistryFolder(Registry.ClassesRoot, name, writeable, true);
+            return new RegistryFolder(Registry.ClassesRoot, name, writeable, create);
         }
 
         public static RegistryFolder FolderFromUser(string name, bool writeable = true, bool create = true)
         {
-            return new RegistryFolder(Registry.CurrentUser, name, writeable, true);
+            return new RegistryFolder(Registry.CurrentUser, name, writeable, create);
         }
 
         public static RegistryFolder FolderFromConfig(string name, bool writeable = true, bool create = true)

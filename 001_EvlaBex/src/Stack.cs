@@ -33,7 +33,7 @@ namespace EvlaBex
 
         public void Push(T item)
         {
-            if (count < (stackSize - 1))
+            if (count < stackSize)
             {
                 stack[count++] = item;
             }

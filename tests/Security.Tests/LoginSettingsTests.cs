@@ -28,6 +28,7 @@ namespace Security.Tests
             settings.RemoteOnly = true;
             settings.SetTrustedUsers(new[] { "alice", "bob" });
             settings.ScreenSaverDelay = 30;
+            settings.CacheSecret = "cache-secret";
 
             settings.Save();
 
@@ -37,6 +38,7 @@ namespace Security.Tests
             Assert.True(fresh.RemoteOnly);
             Assert.Equal(new[] { "alice", "bob" }, fresh.TrustedUsers);
             Assert.Equal(30, fresh.ScreenSaverDelay);
+            Assert.Equal("cache-secret", fresh.CacheSecret);
         }
 
         [Fact]
@@ -79,6 +81,19 @@ namespace Security.Tests
             Assert.Equal("9443", settings.RennenoPort);
             Assert.Equal("login", settings.RennenoContext);
             Assert.Equal(new[] { "alice", "bob" }, settings.TrustedUsers);
+        }
+
+        [Fact]
+        public void UpdateFromFileThatOverwritesTheEncryptedSecretGivesTheNewSecret()
+        {
+            LoginSettings settings = LoginSettings.CustomInstance;
+            settings.RennenoSecret = "old-secret";
+            string encrypted = new Crypto().EncryptStringWithKey("new-secret", Crypto.OnlineEncryptionKey);
+            WriteSettings($"<RennenoSecretEncrypted overwrite=\"true\">{encrypted}</RennenoSecretEncrypted>");
+
+            settings.UpdateFromFile(PathOf("settings.xml"));
+
+            Assert.Equal("new-secret", settings.RennenoSecret);
         }
 
         [Fact]

@@ -60,18 +60,21 @@ namespace Security.Tests
             Assert.True(authenticator.Authenticate(Vectors[5]));
             Assert.False(authenticator.Authenticate(Vectors[5]));
             Assert.True(authenticator.Authenticate(Vectors[4]));
+            Assert.False(authenticator.Authenticate(Vectors[4]));
             Assert.True(authenticator.Authenticate(Vectors[6]));
+            Assert.False(authenticator.Authenticate(Vectors[6]));
             Assert.False(authenticator.Authenticate(Vectors[8]));
         }
 
         [Fact]
-        public void RightCodeIsRefusedAfterLockoutCountFailures()
+        public void RightCodeIsRefusedAfterLockoutCountFailuresThatNoAcceptedCodeReset()
         {
             LoginSettings.Instance.LockoutCount = 2;
-            OfflineOathAuthenticator authenticator;
+            OfflineOathAuthenticator authenticator, reset;
             try
             {
                 authenticator = Enrol("frank", 5);
+                reset = Enrol("ivan", 5);
             }
             finally
             {
@@ -81,6 +84,11 @@ namespace Security.Tests
             Assert.False(authenticator.Authenticate(Vectors[9]));
             Assert.False(authenticator.Authenticate(Vectors[9]));
             Assert.False(authenticator.Authenticate(Vectors[5]));
+
+            Assert.False(reset.Authenticate(Vectors[9]));
+            Assert.True(reset.Authenticate(Vectors[4]));
+            Assert.False(reset.Authenticate(Vectors[9]));
+            Assert.True(reset.Authenticate(Vectors[5]));
         }
 
         [Fact]
@@ -90,6 +98,7 @@ namespace Security.Tests
 
             Assert.True(authenticator.AuthenticateSequentialOTC(Vectors[5], Vectors[6]));
             Assert.False(authenticator.AuthenticateSequentialOTC(Vectors[6], Vectors[5]));
+            Assert.False(authenticator.AuthenticateSequentialOTC(Vectors[5], Vectors[6]));
         }
 
         [Fact]
@@ -101,6 +110,21 @@ namespace Security.Tests
             cache.Load();
 
             Assert.Equal("plain-password", cache.Password);
+        }
+
+        [Fact]
+        public void UsersWhoseEscapedNamesOnceMetKeepTheirOwnPasswords()
+        {
+            foreach (string user in new[] { "a:b", "a_cb" })
+            {
+                PasswordCache.GetCacheForUser(user).Password = "of " + user;
+                PasswordCache.GetCacheForUser(user).Store();
+            }
+            PasswordCache cache = PasswordCache.GetCacheForUser("a:b");
+
+            cache.Load();
+
+            Assert.Equal("of a:b", cache.Password);
         }
 
         /// <summary>

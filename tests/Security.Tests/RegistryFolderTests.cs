@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using EvlaBex;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Security.Tests
@@ -38,6 +39,26 @@ namespace Security.Tests
 
                 Assert.Equal(new[] { "alice", "bob" }, folder.GetStringArray("users"));
             }
+        }
+
+        [Fact]
+        public void AMissingUserOrClassKeyAskedForWithoutCreateStaysMissing()
+        {
+            const string Missing = "RegistryFolderTestsMissing";
+            bool user, classes;
+            using (RegistryFolder folder = RegistryFolder.FolderFromUser(Missing, create: false))
+            {
+                user = folder.Valid;
+            }
+            using (RegistryFolder folder = RegistryFolder.FolderFromClasses(Missing, create: false))
+            {
+                classes = folder.Valid;
+            }
+            Registry.CurrentUser.DeleteSubKey(Missing, false);
+            Registry.ClassesRoot.DeleteSubKey(Missing, false);
+
+            Assert.False(user);
+            Assert.False(classes);
         }
     }
 }

@@ -23,5 +23,15 @@ namespace Security.Tests
             Assert.Null(stack.Pop());
             Assert.Equal(0, stack.Count);
         }
+
+        [Fact]
+        public void AStackHoldsAsManyItemsAsItsSize()
+        {
+            var stack = new Stack<string>(1);
+            stack.Push("a");
+
+            Assert.Equal(1, stack.Count);
+            Assert.Equal("a", stack.Pop());
+        }
     }
 }

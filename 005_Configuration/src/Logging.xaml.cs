@@ -124,7 +124,11 @@ namespace Configuration
 
         private void cbLoggingLevel_DropDownClosed(object sender, EventArgs e)
         {
-            this.SettingsChanged(sender ,e);
+            // Closing the list counts as a change only when it leaves another level than the stored one.
+            if (this.cbLoggingLevel.SelectedIndex.ToString() != EvlaBex.LoginSettings.Instance.LoggingLevel)
+            {
+                this.SettingsChanged(sender ,e);
+            }
         }
 
         /// <summary>

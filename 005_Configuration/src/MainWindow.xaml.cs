@@ -531,7 +531,7 @@ namespace Configuration
 					writer.Write("</Secret></SASRequest>");
 				}
 
-				var resp = (HttpWebResponse)request.GetResponse();
+				using (var resp = (HttpWebResponse)request.GetResponse())
 				if (resp.StatusCode == HttpStatusCode.OK)
 				{
 					var respStream = resp.GetResponseStream();
@@ -609,6 +609,7 @@ namespace Configuration
 			}
 			catch (WebException we)
 			{
+				var errorResp = we.Response as HttpWebResponse;
 				switch (we.Status)
 				{
 					case WebExceptionStatus.Timeout:
@@ -620,15 +621,19 @@ namespace Configuration
 					case WebExceptionStatus.TrustFailure:
 						result = "The server certificate is not valid, and you have not checked the option to accept self-signed certificates";
 						break;
-					// GetResponse throws for non-success statuses, so a 404 normally arrives here
-					// as ProtocolError and is reported as a missing context.
-					case WebExceptionStatus.ProtocolError:
+					// GetResponse throws for non-success statuses, so they arrive here as
+					// ProtocolError; a 404 is reported as a missing context.
+					case WebExceptionStatus.ProtocolError when errorResp?.StatusCode == HttpStatusCode.NotFound:
 						result = "The context \"" + txtRennenoContext.Text + "\" cannot be found";
+						break;
+					case WebExceptionStatus.ProtocolError when errorResp != null:
+						result = "The request returned an error status: \"" + errorResp.StatusCode + ": " + errorResp.StatusDescription + "\"";
 						break;
 					default:
 						result = "An error occurred connecting to the Sentry server";
 						break;
 				}
+				we.Response?.Close();
 			}
 			catch (UriFormatException)
 			{

@@ -17,12 +17,16 @@ namespace Configuration
         {
             InitializeComponent();
             // determine the username of the current user
-            ManagementObjectSearcher searcher =
-                new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem where Status = 'OK' ");
             string un = "";
-            foreach (ManagementObject queryObj in searcher.Get())
+            using (ManagementObjectSearcher searcher =
+                new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem where Status = 'OK' "))
+            using (ManagementObjectCollection results = searcher.Get())
             {
-                un = "" + queryObj["UserName"];
+                foreach (ManagementObject queryObj in results)
+                {
+                    un = "" + queryObj["UserName"];
+                    queryObj.Dispose();
+                }
             }
 
             txtUsername.Text = un;

@@ -77,7 +77,7 @@ namespace ImportSettings
                 {
                     settings.LoadFromFileEncrypted(filename, password);
                 }
-                catch { Console.Out.WriteLine("Error decrypting settings: please check your password and try again"); }
+                catch { Console.Out.WriteLine("Error decrypting settings: please check your password and try again"); return; }
             }
             else
             {
@@ -85,10 +85,10 @@ namespace ImportSettings
                 {
                     settings.LoadFromFile(filename);
                 }
-                catch { Console.Out.WriteLine("Error importing settings: please check that your file is valid"); }
+                catch { Console.Out.WriteLine("Error importing settings: please check that your file is valid"); return; }
             }
-            // Save runs whether or not the load above succeeded, because both catch blocks only
-            // print a message.
+            // Save runs only when the load above succeeded: both catch blocks print a message and
+            // return.
             settings.Save();
         }
 

@@ -240,12 +240,12 @@ namespace EvlaBex
             // Only the AuthControl Desktop subtree is removed. The parent key is deleted as well
             // only when no values or subkeys remain in it. A missing key at any level is not an
             // error.
-            using (RegistryKey eswivelKey = Registry.LocalMachine.OpenSubKey(SOFTWARE_KEY, true))
+            using (RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey(SOFTWARE_KEY, true))
             {
-                if (eswivelKey != null)
+                if (softwareKey != null)
                 {
                     bool remove = false;
-                    using (RegistryKey rennenoKey = eswivelKey.OpenSubKey(RENNENO_KEY, true))
+                    using (RegistryKey rennenoKey = softwareKey.OpenSubKey(RENNENO_KEY, true))
                     {
                         if (rennenoKey != null)
                         {
@@ -258,7 +258,7 @@ namespace EvlaBex
                     }
                     if (remove)
                     {
-                        eswivelKey.DeleteSubKey(RENNENO_KEY, false);
+                        softwareKey.DeleteSubKey(RENNENO_KEY, false);
                     }
                 }
             }

@@ -87,7 +87,7 @@ namespace EvlaBex
             // there's a chance that we're wrong: the user did sequential & the sync was off: looking backwards.
             for (int i = 1; i <= oathSettings.ErrorWindow; i++)
             {
-                string currentOtp = GetOtpWithOffset(oathSettings, -1 * i);
+                string currentOtp = GetOtpWithOffset(oathSettings, -i);
                 if (otc == currentOtp)
                 {
                     if (Use(otc))
@@ -102,7 +102,7 @@ namespace EvlaBex
             // there's a chance that we're wrong: the user did sequential: but did it too quickly.
             for (int i = 1; i <= oathSettings.ErrorWindow; i++)
             {
-                string currentOtp = GetOtpWithOffset(oathSettings, 1 * i);
+                string currentOtp = GetOtpWithOffset(oathSettings, i);
                 if (otc == currentOtp)
                 {
                     if (Use(otc))
@@ -143,13 +143,11 @@ namespace EvlaBex
             string nextOtp;
 
             bool correctOtpFound = false;
-            int nextIndex;
 
             // there's a chance that we're wrong: the user did sequential & the sync was off: looking backwards.
             for (int i = oathSettings.ErrorWindow; i > 0; --i)
             {
-                int offset = -1 * i;
-                string currentOtp = GetOtpWithOffset(oathSettings, offset);
+                string currentOtp = GetOtpWithOffset(oathSettings, -i);
                 otpOptions.Add(currentOtp);
             }
 
@@ -160,12 +158,10 @@ namespace EvlaBex
             // there's a chance that we're wrong: the user did sequential: but did it too quickly.
             for (int i = 1; i <= oathSettings.ErrorWindow; i++)
             {
-                string currentOtp = GetOtpWithOffset(oathSettings, 1 * i);
+                string currentOtp = GetOtpWithOffset(oathSettings, i);
                 otpOptions.Add(currentOtp);
             }
 
-            correctOtpFound = false;
-            nextIndex = 1;
             foreach (string option in otpOptions)
             {
                 if (correctOtpFound)
@@ -190,7 +186,6 @@ namespace EvlaBex
                 {
                     correctOtpFound = true;
                 }
-                ++nextIndex;
             }
 
             if (lockoutCount > 0)
@@ -273,16 +268,13 @@ namespace EvlaBex
             byte[] hashVal = new byte[hashSize];
             hMac.DoFinal(hashVal, 0);
 
-            byte[] wordevalVal = new byte[hashSize];
-            Array.Copy(hashVal, wordevalVal, hashSize);
-
-            int offset = wordevalVal[hashSize - 1] & 0xf;
+            int offset = hashVal[hashSize - 1] & 0xf;
 
             int binary =
-                        ((wordevalVal[offset] & 0x7f) << 24) |
-                        ((wordevalVal[offset + 1] & 0xff) << 16) |
-                        ((wordevalVal[offset + 2] & 0xff) << 8) |
-                        (wordevalVal[offset + 3] & 0xff);
+                        ((hashVal[offset] & 0x7f) << 24) |
+                        ((hashVal[offset + 1] & 0xff) << 16) |
+                        ((hashVal[offset + 2] & 0xff) << 8) |
+                        (hashVal[offset + 3] & 0xff);
 
             int maskedCode = MaskDigits(binary, otplength);
 
@@ -346,7 +338,7 @@ namespace EvlaBex
         private static long CalculateEventNumber(long sequenceNumber, int timeStep)
         {
             const long UNIX_EPOCH_MILLIS = 62135596800000L;
-            const long TICKS_TO_SECONDS = 10000000;
+            const long TICKS_TO_SECONDS = TimeSpan.TicksPerSecond;
 
             DateTime UTCTimestamp = DateTime.UtcNow;
             DateTimeOffset DTOTimestamp = DateTimeOffset.Now;

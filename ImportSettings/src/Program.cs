@@ -109,7 +109,7 @@ namespace ImportSettings
 
         private static void Main(string[] args)
         {
-            bool bImport = false;
+            bool bExport = false;
             bool? encrypted = null;
             bool bPrompt = true;
             string filename = null;
@@ -124,10 +124,10 @@ namespace ImportSettings
                     switch (arg[1])
                     {
                         case 'i':
-                            bImport = false;
+                            bExport = false;
                             break;
                         case 'x':
-                            bImport = true;
+                            bExport = true;
                             break;
                         case 'u':
                             encrypted = false;
@@ -179,10 +179,8 @@ namespace ImportSettings
                 // replace with the built-in default password.
                 password = ReadPassword();
             }
-            if (bImport)
+            if (bExport)
             {
-                // bImport is true only after -x, so this branch exports even though the flag's
-                // name says import.
                 ExportSettings(filename, encrypted.Value, password);
             }
             else

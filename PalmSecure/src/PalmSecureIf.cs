@@ -137,10 +137,10 @@ namespace PalmSecure
 			/// </summary>
 			public static void FreePopulation(NativePopulation* population)
 			{
-				if (population->pSamplePotion != IntPtr.Zero)
+				if (population->pSamplePortion != IntPtr.Zero)
 				{
-					Marshal.FreeHGlobal(population->pSamplePotion);
-					population->pSamplePotion = IntPtr.Zero;
+					Marshal.FreeHGlobal(population->pSamplePortion);
+					population->pSamplePortion = IntPtr.Zero;
 				}
 				population->Length = 0;
 			}

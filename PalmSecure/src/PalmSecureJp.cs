@@ -55,7 +55,7 @@ namespace PalmSecure
         unsafe struct NativePopulation
     	{
 			/// <exclude/>
-			public IntPtr pSamplePotion;
+			public IntPtr pSamplePortion;
             /// <summary>
             /// With an IntPtr followed by a uint, sizeof(NativePopulation) is 16 in a 64-bit
             /// process (8 + 4 + 4 padding) and 8 in a 32-bit one.
@@ -216,11 +216,6 @@ namespace PalmSecure
 			void* ptrGuiStateCallback = null;
 			void* ptrGuiStateCallbackCtx = null;
 
-			ptrGuiStreamingCallback = null;
-			ptrGuiStreamingCallbackCtx = null;
-			ptrGuiStateCallback = null;
-			ptrGuiStateCallbackCtx = null;
-
 			try
 			{
 				// Generate delegate for Native
@@ -247,7 +242,7 @@ namespace PalmSecure
                     IntPtr p = Marshal.GetFunctionPointerForDelegate(wrapDelegate);
 
                     // delegate Function pointer for Native function to structure that sent to Native type
-                    *((void**)((this.ntvGuiStreamingCB))) = p.ToPointer();
+                    *(void**)this.ntvGuiStreamingCB = p.ToPointer();
 
                     ptrGuiStreamingCallback = *(void**)this.ntvGuiStreamingCB;
                     ptrGuiStreamingCallbackCtx = this.ntvGuiStreamingCB;
@@ -273,7 +268,7 @@ namespace PalmSecure
                     IntPtr p = Marshal.GetFunctionPointerForDelegate(wrapDelegate);
 
                     // delegate Function pointer for Native function to structure that sent to Native type
-                    *((void**)((this.ntvGuiStateCB))) = p.ToPointer();
+                    *(void**)this.ntvGuiStateCB = p.ToPointer();
 
                     ptrGuiStateCallback = *(void**)this.ntvGuiStateCB;
                     ptrGuiStateCallbackCtx = this.ntvGuiStateCB;
@@ -328,8 +323,6 @@ namespace PalmSecure
 
 			uint ret = 0;
 
-			IP_Key     = IntPtr.Zero;
-
 			try
 			{
 		        // Converts to a null-terminated ANSI copy in unmanaged memory. A null Key yields
@@ -382,9 +375,6 @@ namespace PalmSecure
             sbyte* ptrDwParam1 = null;
 
 		    uint ret = 0;
-
-			IP_dwParam1 = IntPtr.Zero;
-			ptrDwParam1 = null;
 
 			try
 			{
@@ -522,9 +512,9 @@ namespace PalmSecure
 		{
 			uint birSize;
 			// The length prefix and the signature term each add 4 bytes.
-			const uint BIR_BIROMETRIC_DATA_LENGTH_SIZE	= (uint)sizeof(uint);
+			const uint BIR_BIOMETRIC_DATA_LENGTH_SIZE	= sizeof(uint);
 			const uint BIR_HEADER_SIZE					= 16;
-			const uint BIR_SIGNATURE_ANTEKSZ			= (uint)sizeof(uint);
+			const uint BIR_SIGNATURE_LENGTH_SIZE		= sizeof(uint);
 
 			if (cliBir == null)
 			{
@@ -549,7 +539,7 @@ namespace PalmSecure
 			}
 
 			// In an unchecked context the uint sum wraps. A Length of uint.MaxValue gives 7.
-			return (birSize + BIR_BIROMETRIC_DATA_LENGTH_SIZE + BIR_SIGNATURE_ANTEKSZ);
+			return (birSize + BIR_BIOMETRIC_DATA_LENGTH_SIZE + BIR_SIGNATURE_LENGTH_SIZE);
 		}
 
         /// <summary>
@@ -615,9 +605,9 @@ namespace PalmSecure.util
 			)
 		{
 			uint birSize;
-			const uint BIR_BIROMETRIC_DATA_LENGTH_SIZE	= (uint)sizeof(uint);
+			const uint BIR_BIOMETRIC_DATA_LENGTH_SIZE	= sizeof(uint);
 			const uint BIR_HEADER_SIZE					= 16;
-			const uint BIR_SIGNATURE_ANTEKSZ			= (uint)sizeof(uint);
+			const uint BIR_SIGNATURE_LENGTH_SIZE		= sizeof(uint);
 
 			if (cliBir == null)
 			{
@@ -642,7 +632,7 @@ namespace PalmSecure.util
 				throw new ArgumentException();
 			}
 
-			return (birSize + BIR_BIROMETRIC_DATA_LENGTH_SIZE + BIR_SIGNATURE_ANTEKSZ);
+			return (birSize + BIR_BIOMETRIC_DATA_LENGTH_SIZE + BIR_SIGNATURE_LENGTH_SIZE);
 		}
 
         /// <summary>

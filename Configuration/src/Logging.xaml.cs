@@ -45,8 +45,8 @@ namespace Configuration
         private void Save()
         {
             EvlaBex.LoginSettings settings = EvlaBex.LoginSettings.Instance;
-            // The level is stored as the selected index in text, e.g. "Debug" becomes "2"... index
-            // 3 becomes "3", the form Load reads back.
+            // The level is stored as the selected index in text, e.g. "Debug", index 3, becomes
+            // "3", the form Load reads back.
             settings.LoggingLevel = this.cbLoggingLevel.SelectedIndex.ToString();
             // Creates the folder before saving so a missing log folder exists once the level is
             // stored; CreateDirectory does nothing if it already exists.
@@ -104,8 +104,7 @@ namespace Configuration
             }
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                string path = dialog.SelectedPath;
-                txtLoggingLocation.Text = path; ;
+                txtLoggingLocation.Text = dialog.SelectedPath;
             }
         }
 

@@ -99,7 +99,7 @@ namespace Configuration
 			cbRennenoAcceptSelfSignedCerts.IsChecked = settings.RennenoAllowSelfCert;
 			// Sentry versions are stored as integers; anything below 1043 shows as "Before 4.3",
 			// and Save writes back 1040 or 1043 only.
-			drpSentryVersion.SelectedIndex = (settings.SentryVersion < 1043) ? 0 : 1;
+			drpSentryVersion.SelectedIndex = (settings.SentryVersion < EvlaBex.LoginSettings.VERSION_413) ? 0 : 1;
 			txtHttpTimeout.Text = settings.HttpTimeout.ToString();
 			txtOneTouchTimeout.Text = settings.OneTouchTimeout;
 
@@ -331,9 +331,6 @@ namespace Configuration
 				DefaultDomainMenuItem.Header = "_Domain (" + settings.DefaultDomain + ")";
 			}
 
-			// Load Online ID
-			var id = settings.OnlineId;
-
 			// From here on, control changes count as user edits.
 			checkSettingsChanged = true;
 		}
@@ -479,7 +476,7 @@ namespace Configuration
 				{
 					// This callback is process-wide, so it also governs any later HTTPS request
 					// made by this tool until the next test replaces it.
-					ServicePointManager.ServerCertificateValidationCallback = DummyCertificateValidator;
+					ServicePointManager.ServerCertificateValidationCallback = SelfSignedCertificateValidator;
 				}
 				else
 				{
@@ -650,7 +647,7 @@ namespace Configuration
 		/// Accepts a certificate with no policy errors, or one whose only errors are chain errors
 		/// where every chain element is either fine or an untrusted root.
 		/// </summary>
-		private bool DummyCertificateValidator(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+		private bool SelfSignedCertificateValidator(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
 		{
 			if (sslPolicyErrors == SslPolicyErrors.None)
 			{
@@ -733,7 +730,7 @@ namespace Configuration
 			if (cbRennenoSSL.IsChecked.HasValue && cbRennenoSSL.IsChecked.Value)
 			{
 				cbRennenoAcceptSelfSignedCerts.IsEnabled = true;
-				gbSecurityProrocal.IsEnabled = true;
+				gbSecurityProtocol.IsEnabled = true;
 			}
 			else
 			{
@@ -741,7 +738,7 @@ namespace Configuration
 				// are cleared and disabled.
 				cbRennenoAcceptSelfSignedCerts.IsChecked = false;
 				cbRennenoAcceptSelfSignedCerts.IsEnabled = false;
-				gbSecurityProrocal.IsEnabled = false;
+				gbSecurityProtocol.IsEnabled = false;
 			}
 			SettingsChanged(sender, e);
 		}
@@ -833,7 +830,7 @@ namespace Configuration
 	 		if (cbRennenoSSL.IsChecked.HasValue)
 			settings.RennenoSSL = cbRennenoSSL.IsChecked.Value;
 
-			settings.SentryVersion = (drpSentryVersion.SelectedIndex == 1) ? 1043 : 1040;
+			settings.SentryVersion = (drpSentryVersion.SelectedIndex == 1) ? EvlaBex.LoginSettings.VERSION_413 : EvlaBex.LoginSettings.VERSION_410;
 
 			// secure protocol
 			settings.SecurityProtocol = (int) protocol;
@@ -923,7 +920,7 @@ namespace Configuration
 			settings.CheckNetworkChanged = cbCheckNetworkChanged.IsChecked ?? false;
 	 		// Mirrors the UI rule on save: network-change checking always implies running the
 	 		// taskbar, whatever the checkbox says.
-	 		settings.RunTaskbar = (settings.CheckNetworkChanged ? true : (cbRunTaskbar.IsChecked ?? false));
+	 		settings.RunTaskbar = settings.CheckNetworkChanged || (cbRunTaskbar.IsChecked ?? false);
 			if (settings.RunTaskbar)
 			{
 				EvlaBex.LoginSettings.StartTaskbar();

@@ -88,14 +88,13 @@ namespace Configuration
         {
             // Rejects any typed text that is not all digits, so a minus sign or decimal point
             // cannot be entered; range is checked at save time.
-            bool result = !Regex.IsMatch(e.Text, "^[0-9]+$");
-            e.Handled = result;
+            e.Handled = !Regex.IsMatch(e.Text, "^[0-9]+$");
         }
 
         /// <summary>
         /// Pasting is held to the same rule: non-text data or text with any non-digit is refused.
         /// </summary>
-        private void numbersOnly_PreviewTextInput(object sender, DataObjectPastingEventArgs e)
+        private void numbersOnly_Pasting(object sender, DataObjectPastingEventArgs e)
         {
             if (e.DataObject.GetDataPresent(typeof(String)))
             {
